@@ -38,7 +38,7 @@ namespace UpgradeCheckCustomAction
                 if (String.IsNullOrEmpty(upgradeCode)) 
                 {
                     session.Log("Could not locate upgrade code, skipping UpgradeVersionCheck action.");
-                    return ActionResult.Skip;
+                    return ActionResult.NotExecuted;
                 }
 
                 session.Log("Executing CustomAction UpgradeVersionCheck with upgrade code: {0}", upgradeCode);
@@ -49,7 +49,7 @@ namespace UpgradeCheckCustomAction
                 if (relatedProducts.Count != 1)
                 {
                     session.Log("Unable to locate product related to upgrade code: {0}", upgradeCode);
-                    return ActionResult.Skip;
+                    return ActionResult.NotExecuted;
                 }
 
                 ProductInfo product = relatedProducts[0];
@@ -62,7 +62,7 @@ namespace UpgradeCheckCustomAction
 	                    product.Code,
 	                    product.State);
 
-                    return ActionResult.Skip;
+                    return ActionResult.NotExecuted;
                 }
 
                 // A null product Version compares as lower, so an unreadable installed version is

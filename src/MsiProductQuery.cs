@@ -68,14 +68,14 @@ namespace UpgradeCheckCustomAction
 
 	        List<ProductInfo> installedProducts = new List<ProductInfo>();
 
-	        // Indices must run upward from zero without gaps; the loop ends only on
-	        // ErrorNoMoreItems, so any other error code would not stop it.
+	        // Indices must run upward from zero without gaps; the loop ends on ErrorNoMoreItems
+	        // past the last product and on any other error code, such as a malformed upgrade code.
 	        for (int productIndex = 0;; ++productIndex)
 	        {
 		        productCodeBuf.Length = 0;
 		        valueBuf.Length = 0;
 
-		        if (MsiEnumRelatedProducts(upgradeCode, 0, productIndex, productCodeBuf) == ErrorNoMoreItems)
+		        if (MsiEnumRelatedProducts(upgradeCode, 0, productIndex, productCodeBuf) != NoError)
 		        {
 			        break;
 		        }

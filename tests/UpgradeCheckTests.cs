@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Deployment.WindowsInstaller;
 using Xunit;
@@ -86,7 +87,10 @@ namespace UpgradeCheckCustomAction
             Assert.Equal(new[] { new Version(1, 0, 0), null }, products.Select(p => p.Version));
             Assert.Equal(new[] { ProductState.Default, ProductState.Absent }, products.Select(p => p.State).ToArray());
 
-            Assert.Empty(MsiProductQuery.FindRelatedProductsByUpgradeCode("ABC"));
+            // An upgrade code that is no GUID is refused by MSI; the enumeration must end there, not run on forever.
+            Task<List<ProductInfo>> malformed = Task.Run(() => MsiProductQuery.FindRelatedProductsByUpgradeCode("ABC"));
+            Assert.True(malformed.Wait(10000), "the enumeration did not end");
+            Assert.Empty(malformed.Result);
         }
     }
 }

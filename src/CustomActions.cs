@@ -67,14 +67,14 @@ namespace UpgradeCheckCustomAction
 
                 // A null product Version compares as lower, so an unreadable installed version is
                 // treated as an upgrade.
-                int comparisonVersion = installerVersion.CompareTo(product.Version);
+                int comparison = installerVersion.CompareTo(product.Version);
             
-                if (comparisonVersion > 0)
+                if (comparison > 0)
                 {
                     session.Log("Detected '{0}' upgrade from {1} to {2}.", product.Name, product.Version, installerVersion);
                     return ActionResult.Success;
                 }
-                else if (comparisonVersion < 0)
+                else if (comparison < 0)
                 {
                     session.Log("Error: Detected downgrade for '{0}', product downgrades are not supported", product.Name);
                 

@@ -62,9 +62,8 @@ namespace UpgradeCheckCustomAction
 
         public static List<ProductInfo> FindRelatedProductsByUpgradeCode(string upgradeCode)
         {
-	        // Buffers are reused across iterations and cleared at the top of each loop.
+	        // The buffer is reused across iterations and cleared at the top of each loop.
 	        StringBuilder productCodeBuf = new  StringBuilder( MaxGuidChars + 1 );
-	        StringBuilder valueBuf       = new StringBuilder();
 
 	        List<ProductInfo> installedProducts = new List<ProductInfo>();
 
@@ -73,7 +72,6 @@ namespace UpgradeCheckCustomAction
 	        for (int productIndex = 0;; ++productIndex)
 	        {
 		        productCodeBuf.Length = 0;
-		        valueBuf.Length = 0;
 
 		        if (MsiEnumRelatedProducts(upgradeCode, 0, productIndex, productCodeBuf) != NoError)
 		        {
@@ -123,7 +121,7 @@ namespace UpgradeCheckCustomAction
 	        // back the length it needs.
 	        int valueLength = 1024;
 
-	        StringBuilder valueBuilder = new StringBuilder(1024);
+	        StringBuilder valueBuilder = new StringBuilder(valueLength);
 
 	        int propertyResult = MsiGetProductInfo(productCode, propertyName, valueBuilder, ref valueLength);
 

@@ -10,7 +10,7 @@ using Xunit;
 namespace UpgradeCheckCustomAction
 {
     /// <summary>
-    /// Both jobs over the msi stand-in; the installed products are a MSI_PRODUCTS file written by each test.
+    /// Both entry points over the msi stand-in; the installed products are a MSI_PRODUCTS file written by each test.
     /// </summary>
     public class UpgradeCheckTests
     {
